@@ -807,7 +807,7 @@ public sealed class Plugin : BaseUnityPlugin {
 			// Any missing game field disables the mod and removes its patches instead of running
 			// half set up.
 			try {
-				harmony?.UnpatchSelf();
+				harmony?.UnpatchAll(PluginId);
 			} catch {
 			}
 			enabled = false;
@@ -1493,7 +1493,7 @@ public sealed class Plugin : BaseUnityPlugin {
 		if (ReferenceEquals(Current, this)) {
 			Current = null;
 		}
-		harmony?.UnpatchSelf();
+		harmony?.UnpatchAll(PluginId);
 	}
 
 	private bool RoleEnabled {
