@@ -39,16 +39,21 @@ public sealed class HostSession {
             case "hold": Input.Hold(Key(rest)); PlayerLoop.RunFrame(); return true;
             case "release": Input.Release(Key(rest)); PlayerLoop.RunFrame(); return true;
             case "press": Input.Press(Key(rest)); PlayerLoop.RunFrame(); return true;
-            case "wait": PlayerLoop.RunSeconds(float.Parse(rest, CultureInfo.InvariantCulture)); return true;
+            case "wait": PlayerLoop.RunSeconds(Number(rest)); return true;
             case "screen": Screen(); return true;
             case "role":
                 if (!RoleMenu.Select(rest.Equals("none", StringComparison.OrdinalIgnoreCase) ? null : rest)) output.WriteLine("No such role: " + rest);
                 PlayerLoop.RunFrame();
                 return true;
+            case "enemy": Game.PlaceEnemy(Number(rest)); PlayerLoop.RunFrame(); return true;
+            case "prompt": Game.ShowPrompt(rest); PlayerLoop.RunFrame(); return true;
+            case "join": Game.Join(); PlayerLoop.RunFrame(); return true;
+            case "leave": Game.Leave(); PlayerLoop.RunFrame(); return true;
             default: return false;
         }
     }
 
+    static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
     static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
     /// <summary>What the UI canvases show: each active graphic's name and each active text.</summary>

@@ -129,9 +129,14 @@ public class InfoTextTrigger : MonoBehaviour {
     public string infoText = "";
     bool active;
     string infoTextLocalized = "";
-    public void Activate() { active = true; infoTextLocalized = infoText; }
-    void Update() { }
-    public void Deactivate() { active = false; }
+    int activatedFrame = -1;
+    public void Activate() { active = true; infoTextLocalized = infoText; activatedFrame = Time.frameCount; }
+    /// <summary>The prompt shows on the game's HUD while the player looks at it.</summary>
+    void Update() {
+        if (activatedFrame < Time.frameCount - 1) active = false;
+        HealthUI hud = FindObjectOfType<HealthUI>();
+        if (hud) hud.prompt = active ? infoTextLocalized : "";
+    }
 }
 
 public class CosmeticShopMachine : MonoBehaviour {

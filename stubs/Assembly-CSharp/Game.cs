@@ -8,8 +8,13 @@ using TMPro;
 using UnityEngine;
 
 public class HealthUI : MonoBehaviour {
-    public TextMeshProUGUI text;
-    void Update() { if (PlayerAvatar.instance && PlayerAvatar.instance.playerHealth) text.text = PlayerAvatar.instance.playerHealth.Health.ToString(); }
+    public TextMeshProUGUI text, promptText;
+    public string prompt = "";
+    void Update() {
+        if (PlayerAvatar.instance && PlayerAvatar.instance.playerHealth) text.text = PlayerAvatar.instance.playerHealth.Health.ToString();
+        promptText.text = prompt;
+        promptText.gameObject.SetActive(prompt.Length > 0);
+    }
 }
 
 public static class Game {
@@ -27,7 +32,11 @@ public static class Game {
         GameObject health = new GameObject("Health", typeof(RectTransform), typeof(TextMeshProUGUI));
         health.transform.SetParent(canvas.transform, false);
         health.GetComponent<TextMeshProUGUI>().font = new TMP_FontAsset { name = "Game font" };
-        canvas.AddComponent<HealthUI>().text = health.GetComponent<TextMeshProUGUI>();
+        GameObject prompt = new GameObject("Prompt", typeof(RectTransform), typeof(TextMeshProUGUI));
+        prompt.transform.SetParent(canvas.transform, false);
+        HealthUI ui = canvas.AddComponent<HealthUI>();
+        ui.text = health.GetComponent<TextMeshProUGUI>();
+        ui.promptText = prompt.GetComponent<TextMeshProUGUI>();
         NewStage();
         for (int i = 0; i < roomGuests; i++) Join();
     }
@@ -41,6 +50,28 @@ public static class Game {
         PlayerAvatar.instance.transform.rotation = Quaternion.identity;
         int slot = 1;
         foreach (PlayerAvatar guest in guests.Values) guest.Spawn(new Vector3(3f * slot++, 0f, -3f));
+    }
+
+    /// <summary>An enemy stands that far ahead of the player, facing it.</summary>
+    public static EnemyHealth PlaceEnemy(float distance) {
+        Transform player = PlayerAvatar.instance.transform;
+        GameObject enemy = new GameObject("Enemy", typeof(Enemy), typeof(EnemyHealth), typeof(BoxCollider)) { layer = LayerMask.NameToLayer("Enemy") };
+        enemy.GetComponent<BoxCollider>().center = Vector3.up;
+        enemy.GetComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+        enemy.transform.position = player.position + player.forward * distance;
+        Debug.Log("Enemy placed at " + enemy.transform.position);
+        return enemy.GetComponent<EnemyHealth>();
+    }
+
+    /// <summary>An interaction prompt showing the text stands right in front of the player's view; an empty text removes it.</summary>
+    public static void ShowPrompt(string text) {
+        foreach (InfoTextTrigger old in Object.FindObjectsOfType<InfoTextTrigger>()) Object.Destroy(old.gameObject);
+        if (string.IsNullOrEmpty(text)) return;
+        GameObject prompt = new GameObject("Prompt Trigger", typeof(BoxCollider), typeof(InfoTextTrigger)) { layer = LayerMask.NameToLayer("Triggers") };
+        prompt.GetComponent<BoxCollider>().isTrigger = true;
+        prompt.GetComponent<InfoTextTrigger>().infoText = text;
+        Transform player = PlayerAvatar.instance.transform;
+        prompt.transform.position = player.position + Vector3.up * 1.6f + player.forward * 1.5f;
     }
 
     public static PlayerAvatar Join() {
@@ -80,7 +111,9 @@ public static class Game {
         shoulder.transform.localPosition = new Vector3(0.3f, 1.4f, 0f);
         PlayerAvatarRightArm arm = shoulder.GetComponent<PlayerAvatarRightArm>();
         arm.rightArmParentTransform = shoulder.transform;
-        arm.grabberTransform = Child(shoulder, "Right Hand").transform;
+        arm.grabberTransform = Child(shoulder, "Right Hand", typeof(SphereCollider)).transform;
+        arm.grabberTransform.gameObject.layer = LayerMask.NameToLayer("Player");
+        arm.grabberTransform.GetComponent<SphereCollider>().radius = 0.1f;
         arm.grabberTransform.localPosition = new Vector3(0f, -0.6f, 0.1f);
         avatar.mapToolController = Child(root, "Map Tool", typeof(MapToolController)).GetComponent<MapToolController>();
         avatar.playerExpression = Child(root, "Expression", typeof(PlayerExpression)).GetComponent<PlayerExpression>();
@@ -91,6 +124,7 @@ public static class Game {
             avatar.physGrabber = grabber.AddComponent<PhysGrabber>();
             avatar.physGrabber.playerAvatar = avatar;
             PhysGrabber.instance = avatar.physGrabber;
+            grabber.GetComponent<PhotonView>().ObservedComponents.Add(avatar.physGrabber);
             GameObject controller = new GameObject("Controller", typeof(Rigidbody), typeof(PlayerCollisionController));
             PlayerController control = controller.AddComponent<PlayerController>();
             control.playerAvatarScript = avatar;

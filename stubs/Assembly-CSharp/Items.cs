@@ -126,6 +126,7 @@ public class ItemGun : MonoBehaviour {
 
     public void ShootRPC(PhotonMessageInfo _info = default(PhotonMessageInfo)) {
         shots++;
+        Debug.Log(name + " fires " + numberOfBullets + " pellets from " + gunMuzzle.position + " toward " + gunMuzzle.forward);
         int mask = SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy", "Player");
         for (int i = 0; i < numberOfBullets; i++) {
             Vector3 direction = (Quaternion.Euler(Random.Range(-gunRandomSpread, gunRandomSpread), Random.Range(-gunRandomSpread, gunRandomSpread), 0f) * gunMuzzle.forward).normalized;
@@ -139,6 +140,8 @@ public class ItemGun : MonoBehaviour {
         }
         if (muzzleFlashPrefab) muzzleFlashPrefab.SetActive(true);
     }
+
+    void OnDestroy() { if (shots > 0) Debug.Log(name + " removed"); }
 
     public void ShootBulletRPC(Vector3 _endPosition, bool _hit) {
         GameObject bullet = Instantiate(bulletPrefab, _endPosition, Quaternion.identity);

@@ -229,7 +229,7 @@ public class MapToolController : MonoBehaviour {
     public bool Active;
 }
 
-public class PhysGrabber : MonoBehaviour {
+public class PhysGrabber : MonoBehaviour, IPunObservable {
     public static PhysGrabber instance;
     public PlayerAvatar playerAvatar;
     Camera playerCamera;
@@ -240,6 +240,15 @@ public class PhysGrabber : MonoBehaviour {
     public bool beamActive;
 
     void Awake() { playerCamera = GetComponentInChildren<Camera>(true); }
+
+    /// <summary>What the player looks at: an interaction prompt in view is activated each frame.</summary>
+    void Update() {
+        Ray view = playerCamera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
+        if (Physics.Raycast(view.origin, view.direction, out RaycastHit hit, 3f, LayerMask.GetMask("Triggers"), QueryTriggerInteraction.Collide)) {
+            InfoTextTrigger prompt = hit.collider.GetComponent<InfoTextTrigger>();
+            if (prompt) prompt.Activate();
+        }
+    }
 
     public void GrabStart(PhysGrabObject target) {
         grabbed = true;

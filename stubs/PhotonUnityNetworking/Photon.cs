@@ -45,8 +45,23 @@ public sealed class PhotonStream {
     public object[] ToArray() => data.ToArray();
 }
 
+public interface IPunObservable {
+    void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info);
+}
+
 public class PhotonView : MonoBehaviour {
     public int ViewID { get; set; }
+    public List<Component> ObservedComponents = new List<Component>();
+    /// <summary>What the last serialization pass wrote for this view's observed components.</summary>
+    public object[] LastWritten;
+
+    /// <summary>In a room the network writes each observed component out after the frame's updates.</summary>
+    void LateUpdate() {
+        if (!PhotonNetwork.InRoom || ViewID <= 0 || ObservedComponents.Count == 0) return;
+        PhotonStream stream = new PhotonStream(true, null);
+        foreach (IPunObservable observed in ObservedComponents.OfType<IPunObservable>()) observed.OnPhotonSerializeView(stream, new PhotonMessageInfo(PhotonNetwork.LocalPlayer, Environment.TickCount, this));
+        LastWritten = stream.ToArray();
+    }
     public object[] InstantiationData;
     public bool IsMine => true;
     public Player Owner => PhotonNetwork.LocalPlayer;

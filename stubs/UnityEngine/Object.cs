@@ -32,6 +32,7 @@ public class Object {
         GameObject source = original as GameObject ?? (original as Component)?.gameObject;
         if (source == null) { Object copy = (Object)original.MemberwiseClone(); copy.destroyed = false; return copy; }
         GameObject made = GameObject.CloneTree(source, parent);
+        made.name = source.name + "(Clone)";
         if (position.HasValue) made.transform.position = position.Value;
         if (rotation.HasValue) made.transform.rotation = rotation.Value;
         made.Wake();
