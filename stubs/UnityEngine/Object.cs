@@ -42,7 +42,7 @@ public class Object {
     internal Object ShallowCopy() { Object copy = (Object)MemberwiseClone(); copy.destroyed = false; return copy; }
 
     public static Object[] FindObjectsOfType(Type type) => PlayerLoop.Live().Where(g => g.activeInHierarchy)
-        .SelectMany(g => type == typeof(GameObject) ? new Object[] { g } : g.components.Where(type.IsInstanceOfType).Where(c => !(c is Behaviour b) || b.enabled).ToArray()).ToArray();
+        .SelectMany(g => type == typeof(GameObject) ? new Object[] { g } : g.components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray()).ToArray();
     public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 }
