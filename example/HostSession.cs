@@ -47,6 +47,8 @@ public sealed class HostSession {
                 return true;
             case "enemy": Game.PlaceEnemy(Number(rest)); PlayerLoop.RunFrame(); return true;
             case "prompt": Game.ShowPrompt(rest); PlayerLoop.RunFrame(); return true;
+            case "hit": Game.Hit(PlayerAvatar.instance, rest == "kill" ? 0 : (int)Number(rest), rest == "kill"); PlayerLoop.RunFrame(); return true;
+            case "attack": Game.Attack(rest); PlayerLoop.RunFrame(); return true;
             case "join": Game.Join(); PlayerLoop.RunFrame(); return true;
             case "leave": Game.Leave(); PlayerLoop.RunFrame(); return true;
             default: return false;

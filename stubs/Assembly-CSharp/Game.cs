@@ -74,6 +74,53 @@ public static class Game {
         prompt.transform.position = player.position + Vector3.up * 1.6f + player.forward * 1.5f;
     }
 
+    /// <summary>An enemy's hurt collider strikes the player (a kill collider for kill).</summary>
+    public static HurtCollider Hit(PlayerAvatar target, int damage, bool kill = false) {
+        GameObject enemy = new GameObject(kill ? "Drainer" : "Enemy", typeof(Enemy));
+        HurtCollider hurt = Child(enemy, "Hurt Collider", typeof(HurtCollider)).GetComponent<HurtCollider>();
+        hurt.enemyHost = enemy.GetComponent<Enemy>();
+        hurt.playerDamage = damage;
+        hurt.playerKill = kill;
+        enemy.transform.position = target.transform.position + Vector3.up;
+        Object.Destroy(enemy, 0.5f);
+        return hurt;
+    }
+
+    /// <summary>The named enemy starts its capture on the local player, from just ahead of it.</summary>
+    public static Enemy Attack(string kind) {
+        PlayerAvatar player = PlayerAvatar.instance;
+        GameObject host = new GameObject(kind, typeof(Enemy)) { layer = LayerMask.NameToLayer("Enemy") };
+        host.transform.position = player.transform.position + player.transform.forward * 1.5f + Vector3.up;
+        Enemy enemy = host.GetComponent<Enemy>();
+        switch (kind.ToLowerInvariant()) {
+            case "gas": host.AddComponent<EnemyHeartHuggerGasChecker>().enemy = enemy; break;
+            case "trudge":
+                host.AddComponent<EnemySlowWalker>();
+                SlowWalkerAttack pull = host.AddComponent<SlowWalkerAttack>();
+                pull.enemy = enemy;
+                pull.suckInList.Add(player);
+                break;
+            case "shadowchild": EnemyThinMan thinMan = host.AddComponent<EnemyThinMan>(); thinMan.playerTarget = player; thinMan.UpdateState(EnemyThinMan.State.AttackReady); break;
+            case "oogly": EnemyOogly oogly = host.AddComponent<EnemyOogly>(); oogly.targetPlayer = player; oogly.StateSet(EnemyOogly.State.Scream); break;
+            case "hidden": EnemyHidden hidden = host.AddComponent<EnemyHidden>(); hidden.playerTarget = player; hidden.UpdateState(EnemyHidden.State.Grab); break;
+            case "upscream": EnemyUpscream upscream = host.AddComponent<EnemyUpscream>(); upscream.targetPlayer = player; upscream.UpdateState(EnemyUpscream.State.Mimic); break;
+            case "gambit": EnemySpinny spinny = host.AddComponent<EnemySpinny>(); spinny.playerTarget = player; spinny.UpdateState(EnemySpinny.State.AttackReady); break;
+            case "spewer": EnemySlowMouth spewer = host.AddComponent<EnemySlowMouth>(); spewer.playerTarget = player; spewer.UpdateState(EnemySlowMouth.State.Discharge); break;
+            case "bowtie":
+            case "tricycle":
+                if (kind == "bowtie") host.AddComponent<EnemyBowtie>(); else host.AddComponent<EnemyTricycle>();
+                HurtCollider blow = Child(host, "Hurt Collider", typeof(HurtCollider)).GetComponent<HurtCollider>();
+                blow.enemyHost = enemy;
+                blow.radius = 2f;
+                blow.playerDamage = kind == "bowtie" ? 0 : 20;
+                blow.playerHitForce = 10f;
+                blow.playerTumbleTime = 2f;
+                break;
+            default: Object.Destroy(host); throw new System.ArgumentException("No such attack: " + kind);
+        }
+        return enemy;
+    }
+
     public static PlayerAvatar Join() {
         Player player = PhotonNetwork.AddGuest();
         PlayerAvatar avatar = SpawnAvatar(player.NickName, false, player);

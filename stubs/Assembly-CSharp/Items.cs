@@ -88,7 +88,8 @@ public class HurtCollider : MonoBehaviour {
         foreach (PlayerAvatar player in SemiFunc.PlayerGetList()) {
             if (ignorePlayers.Contains(player) || (ignoreLocalPlayer && player == PlayerAvatar.instance) || !player.spawnedAndAlive) continue;
             if ((player.transform.position + Vector3.up - transform.position).magnitude > radius + 0.5f) continue;
-            if (CanHit(player.gameObject, 0f, HitType.Basic)) PlayerHurt(player);
+            // Kill colliders reach the player without the hit check.
+            if (playerKill || CanHit(player.gameObject, 0f, HitType.Basic)) PlayerHurt(player);
         }
         foreach (EnemyHealth enemy in FindObjectsOfType<EnemyHealth>()) {
             Collider body = enemy.GetComponent<Collider>();
@@ -99,11 +100,12 @@ public class HurtCollider : MonoBehaviour {
 
     public void PlayerHurt(PlayerAvatar _player) {
         int enemyIndex = enemyHost ? enemyHost.enemyIndex : -1;
-        if (playerKill) {
-            _player.playerHealth.Hurt(_player.playerHealth.maxHealth * 10, false, enemyIndex);
+        if (playerKill || deathPit) {
+            _player.PlayerDeath(enemyIndex);
             return;
         }
         if (playerDamage > 0) _player.playerHealth.Hurt(playerDamage, false, enemyIndex);
+        if (playerHitForce > 0f) _player.transform.position += Vector3.Scale(_player.transform.position - transform.position, new Vector3(1f, 0f, 1f)).normalized * 0.5f;
         if (playerTumbleTime > 0f || playerTumbleForce > 0f) _player.tumble.TumbleRequest(true, false);
     }
 }

@@ -149,7 +149,7 @@ public class PlayerTumble : MonoBehaviour {
     public PhotonView photonView;
     int tumbleLaunch;
     bool setup;
-    float launchTimer;
+    float launchTimer, tumbleTimer;
     Vector3 launchVelocity;
 
     void Start() { photonView = GetComponent<PhotonView>(); setup = true; }
@@ -173,7 +173,10 @@ public class PlayerTumble : MonoBehaviour {
         }
     }
 
+    /// <summary>A tumble ends by itself after two seconds; a launch carries the avatar for a moment.</summary>
     void Update() {
+        tumbleTimer = playerAvatar.isTumbling ? tumbleTimer + Time.deltaTime : 0f;
+        if (tumbleTimer > 2f) TumbleSet(false, false);
         if (launchTimer <= 0f) return;
         launchTimer -= Time.deltaTime;
         playerAvatar.transform.position += launchVelocity * Time.deltaTime;
