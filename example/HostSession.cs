@@ -8,6 +8,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HostRoleSelector;
 using HostRoleSeries;
+using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -49,6 +50,9 @@ public sealed class HostSession {
             case "prompt": Game.ShowPrompt(rest); PlayerLoop.RunFrame(); return true;
             case "hit": Game.Hit(PlayerAvatar.instance, rest == "kill" ? 0 : (int)Number(rest), rest == "kill"); PlayerLoop.RunFrame(); return true;
             case "attack": Game.Attack(rest); PlayerLoop.RunFrame(); return true;
+            case "die": PlayerAvatar.instance.PlayerDeath(-1); PlayerLoop.RunFrame(); return true;
+            case "stage": Game.NewStage(); PlayerLoop.RunFrame(); return true;
+            case "ally": Game.PlaceAlly(Number(rest)); PlayerLoop.RunFrame(); return true;
             case "join": Game.Join(); PlayerLoop.RunFrame(); return true;
             case "leave": Game.Leave(); PlayerLoop.RunFrame(); return true;
             default: return false;

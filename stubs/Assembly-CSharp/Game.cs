@@ -121,6 +121,14 @@ public static class Game {
         return enemy;
     }
 
+    /// <summary>In a room: the first guest's avatar, alive, stands that far to the player's right.</summary>
+    public static PlayerAvatar PlaceAlly(float distance) {
+        PlayerAvatar ally = guests.Values.First();
+        Transform player = PlayerAvatar.instance.transform;
+        ally.Spawn(player.position + player.right * distance);
+        return ally;
+    }
+
     public static PlayerAvatar Join() {
         Player player = PhotonNetwork.AddGuest();
         PlayerAvatar avatar = SpawnAvatar(player.NickName, false, player);
