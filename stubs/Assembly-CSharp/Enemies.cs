@@ -1,5 +1,6 @@
 // Stand-in for the game's enemies: each moves into its capture state and captures its target player there, and the
 // gas checker and the Trudge attack capture only players no wall shields.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -29,6 +30,7 @@ public class EnemyThinMan : MonoBehaviour {
     public enum State { Idle, Stand, TentacleExtend, AttackReady, Attack, Despawn }
     public State currentState;
     public PlayerAvatar playerTarget;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _nextState) {
         currentState = _nextState;
         if (_nextState == State.AttackReady) GetComponent<Enemy>().Capture(playerTarget);
@@ -39,6 +41,7 @@ public class EnemySpinny : MonoBehaviour {
     public enum State { Idle, Roam, Notice, AttackReady, Attack, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _nextState) {
         currentState = _nextState;
         if (_nextState == State.AttackReady) GetComponent<Enemy>().Capture(playerTarget);
@@ -49,6 +52,7 @@ public class EnemyHidden : MonoBehaviour {
     public enum State { Idle, Roam, PlayerNotice, Grab, GrabPlayer, ChaseLoseInteractionSetup, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _state) {
         currentState = _state;
         if (_state == State.Grab) GetComponent<Enemy>().Capture(playerTarget);
@@ -59,6 +63,7 @@ public class EnemyUpscream : MonoBehaviour {
     public enum State { Idle, Roam, Notice, Mimic, MinigameSetup, Minigame, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State _state) {
         currentState = _state;
         if (_state == State.Mimic) GetComponent<Enemy>().Capture(targetPlayer);
@@ -69,6 +74,7 @@ public class EnemyOogly : MonoBehaviour {
     public enum State { Idle, Roam, Notice, Scream, Minigame, Leave }
     public State currentState;
     public PlayerAvatar targetPlayer;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StateSet(State newState) {
         currentState = newState;
         if (newState == State.Scream) GetComponent<Enemy>().Capture(targetPlayer);
@@ -79,6 +85,7 @@ public class EnemySlowMouth : MonoBehaviour {
     public enum State { Idle, Roam, Notice, Setup, Discharge, Leave }
     public State currentState;
     public PlayerAvatar playerTarget;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateState(State newState) {
         currentState = newState;
         if (newState == State.Discharge) GetComponent<Enemy>().Capture(playerTarget);
@@ -130,6 +137,7 @@ public class InfoTextTrigger : MonoBehaviour {
     bool active;
     string infoTextLocalized = "";
     int activatedFrame = -1;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Activate() { active = true; infoTextLocalized = infoText; activatedFrame = Time.frameCount; }
     /// <summary>The prompt shows on the game's HUD while the player looks at it.</summary>
     void Update() {
@@ -140,5 +148,6 @@ public class InfoTextTrigger : MonoBehaviour {
 }
 
 public class CosmeticShopMachine : MonoBehaviour {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact() { Debug.Log("Cosmetic machine used"); }
 }

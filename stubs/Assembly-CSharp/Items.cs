@@ -1,5 +1,6 @@
 // Stand-in for the game's items and physics objects: catalog entries, grabbable objects, the shotgun, grenades,
 // valuables and hurt colliders, doing the plain work the plug-in relies on.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;
@@ -43,6 +44,7 @@ public class PhysGrabObject : MonoBehaviour {
         else GrabStartedRPC(grabber.playerAvatar.photonView.ViewID, default(PhotonMessageInfo));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void GrabStartedRPC(int playerViewId, PhotonMessageInfo _info) {
         PhysGrabber grabber = FindObjectsOfType<PhysGrabber>().FirstOrDefault(g => g.playerAvatar.photonView.ViewID == playerViewId);
         if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
@@ -60,6 +62,7 @@ public class ItemEquippable : MonoBehaviour {
         if (SemiFunc.IsMultiplayer()) GetComponent<PhotonView>().RPC("RPC_RequestEquip", RpcTarget.MasterClient, 0, playerViewId);
         else RPC_RequestEquip(0, playerViewId, default(PhotonMessageInfo));
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void RPC_RequestEquip(int spotIndex, int physGrabberPhotonViewID, PhotonMessageInfo _info) { equipped = true; Debug.Log(name + " equipped"); }
 }
 
@@ -80,6 +83,7 @@ public class HurtCollider : MonoBehaviour {
     public PlayerAvatar credit;
     bool done;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanHit(GameObject hitObject, float cooldown, HitType hitType) => hitObject && !detectionOnly;
 
     void Update() {
@@ -98,6 +102,7 @@ public class HurtCollider : MonoBehaviour {
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerHurt(PlayerAvatar _player) {
         int enemyIndex = enemyHost ? enemyHost.enemyIndex : -1;
         if (playerKill || deathPit) {
@@ -126,6 +131,7 @@ public class ItemGun : MonoBehaviour {
 
     void Start() { physGrabObject = GetComponent<PhysGrabObject>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootRPC(PhotonMessageInfo _info = default(PhotonMessageInfo)) {
         shots++;
         Debug.Log(name + " fires " + numberOfBullets + " pellets from " + gunMuzzle.position + " toward " + gunMuzzle.forward);
@@ -145,6 +151,7 @@ public class ItemGun : MonoBehaviour {
 
     void OnDestroy() { if (shots > 0) Debug.Log(name + " removed"); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootBulletRPC(Vector3 _endPosition, bool _hit) {
         GameObject bullet = Instantiate(bulletPrefab, _endPosition, Quaternion.identity);
         bullet.SetActive(true);
@@ -173,7 +180,7 @@ public class ValuableObject : MonoBehaviour {
 public class PhysObjectParticles : MonoBehaviour {
     public int puffs;
     public void ImpactSmoke(int amount, Vector3 position, float size) {
-        puffs += amount;
+        puffs++;
         Debug.Log("Smoke x" + amount + " at " + position);
     }
 }
@@ -211,6 +218,8 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour {
 }
 
 static class FieldAccess {
+    internal static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
     internal static void Add(object target, string field, float amount) {
         System.Reflection.FieldInfo f = target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
         f.SetValue(target, (float)f.GetValue(target) + amount);

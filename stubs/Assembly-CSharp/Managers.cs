@@ -94,7 +94,9 @@ public static class SemiFunc {
 [System.Serializable]
 public class Sound {
     public string name = "sound";
+    public int plays;
     public void Play(Vector3 position, float volumeMultiplier = 1f, float falloffMultiplier = 1f, float offscreenVolumeMultiplier = 1f, float offscreenFalloffMultiplier = 1f) {
+        plays++;
         Debug.Log("Sound " + name + " plays at " + position);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's player: avatar, health, controller, tumble, visuals, arm, expressions, grabber and map tool.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -30,6 +31,13 @@ public class PlayerAvatar : MonoBehaviour {
         deadSet = isDisabled = isTumbling = false;
         spawned = true;
         if (playerHealth) playerHealth.health = playerHealth.maxHealth;
+        // The purchased upgrades take effect as the avatar spawns.
+        StatsManager stats = StatsManager.instance;
+        if (!stats || !isLocal) return;
+        stats.playerUpgradeLaunch.TryGetValue(steamID, out int launch);
+        stats.playerUpgradeExtraJump.TryGetValue(steamID, out int jumps);
+        FieldAccess.Set(tumble, "tumbleLaunch", launch);
+        FieldAccess.Set(PlayerController.instance, "JumpExtra", jumps);
     }
 
     public void PlayerDeath(int enemyIndex) {
@@ -37,6 +45,7 @@ public class PlayerAvatar : MonoBehaviour {
         else PlayerDeathRPC(enemyIndex, default(PhotonMessageInfo));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void PlayerDeathRPC(int enemyIndex, PhotonMessageInfo _info) {
         deadSet = true;
         isDisabled = true;
@@ -45,8 +54,12 @@ public class PlayerAvatar : MonoBehaviour {
         transform.position += Vector3.down * 0.5f;
     }
 
+    /// <summary>An extra jump shows the powerup effect and plays its sound.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Jump(bool _powerupEffect) {
-        if (_powerupEffect && playerAvatarVisuals) playerAvatarVisuals.PowerupJumpEffect();
+        if (!_powerupEffect) return;
+        if (playerAvatarVisuals) playerAvatarVisuals.PowerupJumpEffect();
+        extraJumpSound.Play(transform.position);
     }
 
     public void Slide() => Debug.Log(playerName + " slides");
@@ -61,6 +74,7 @@ public class PlayerHealth : MonoBehaviour {
     public bool isMenuAvatar;
     public int Health => health;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) {
         if (invincibleTimer > 0f || godMode || damage <= 0 || health <= 0) return;
         health = System.Math.Max(0, health - damage);
@@ -123,6 +137,7 @@ public class PlayerController : MonoBehaviour {
             SlideTimer -= dt;
             if (SlideTimer <= 0f) { Sliding = false; CanSlide = true; Crouching = crouchOverrideTimer > 0f; }
         }
+        if (Grounded) JumpExtraCurrent = JumpExtra;
         bool inputOn = InputDisableTimer <= 0f && InputManager.instance && playerAvatarScript.spawnedAndAlive;
         if (inputOn && InputManager.instance.KeyDown(InputKey.Jump) && !playerAvatarScript.isTumbling) {
             if (Grounded) {
@@ -156,12 +171,14 @@ public class PlayerTumble : MonoBehaviour {
 
     public void TumbleRequest(bool _isTumbling, bool _playerInput) => TumbleSet(_isTumbling, _playerInput);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TumbleSet(bool _isTumbling, bool _playerInput) {
         if (playerAvatar.isTumbling == _isTumbling) return;
         if (SemiFunc.IsMultiplayer()) photonView.RPC("TumbleSetRPC", RpcTarget.All, _isTumbling, _playerInput);
         else TumbleSetRPC(_isTumbling, _playerInput, default(PhotonMessageInfo));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TumbleSetRPC(bool _isTumbling, bool _playerInput, PhotonMessageInfo _info) {
         playerAvatar.isTumbling = _isTumbling;
         Debug.Log(playerAvatar.playerName + (_isTumbling ? " tumbles" : " stops tumbling") + (_playerInput ? " (player input)" : ""));
@@ -186,6 +203,7 @@ public class PlayerTumble : MonoBehaviour {
 public class PlayerAvatarVisuals : MonoBehaviour {
     public PlayerAvatar playerAvatar;
     public int powerupEffects;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PowerupJumpEffect() { powerupEffects++; Debug.Log("Powerup jump effect on " + playerAvatar.playerName); }
 }
 
@@ -267,6 +285,7 @@ public class PhysGrabber : MonoBehaviour, IPunObservable {
         grabbedObjectTransform = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info) {
         if (stream.IsWriting) {
             stream.SendNext(grabbed);
