@@ -53,6 +53,8 @@ public sealed class HostSession {
             case "die": PlayerAvatar.instance.PlayerDeath(-1); PlayerLoop.RunFrame(); return true;
             case "stage": Game.NewStage(); PlayerLoop.RunFrame(); return true;
             case "ally": Game.PlaceAlly(Number(rest)); PlayerLoop.RunFrame(); return true;
+            case "grab": Game.Grab(Number(rest)); PlayerLoop.RunFrame(); return true;
+            case "drop": Game.Drop(); PlayerLoop.RunFrame(); return true;
             case "join": Game.Join(); PlayerLoop.RunFrame(); return true;
             case "leave": Game.Leave(); PlayerLoop.RunFrame(); return true;
             default: return false;

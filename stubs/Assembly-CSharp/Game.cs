@@ -129,6 +129,19 @@ public static class Game {
         return ally;
     }
 
+    /// <summary>The player grabs a new valuable worth the value, held in front of it.</summary>
+    public static ValuableObject Grab(float value) {
+        Drop();
+        Transform player = PlayerAvatar.instance.transform;
+        GameObject valuable = Object.Instantiate(Resources.Load<GameObject>("Valuables/03 Medium/Valuable Manor Vase"), player.position + Vector3.up + player.forward, Quaternion.identity);
+        valuable.GetComponent<ValuableObject>().SetValue(value);
+        PhysGrabber.instance.GrabStart(valuable.GetComponent<PhysGrabObject>());
+        Debug.Log("Grabbed a valuable worth " + value);
+        return valuable.GetComponent<ValuableObject>();
+    }
+
+    public static void Drop() { if (PhysGrabber.instance.grabbed) PhysGrabber.instance.ReleaseObject(); }
+
     public static PlayerAvatar Join() {
         Player player = PhotonNetwork.AddGuest();
         PlayerAvatar avatar = SpawnAvatar(player.NickName, false, player);

@@ -203,6 +203,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour {
     void HealLogic(float healAmount, Vector3 healingPoint) {
         if (!valuableObject) return;
         FieldAccess.Add(valuableObject, "dollarValueCurrent", healAmount);
+        Debug.Log(name + " value " + (healAmount >= 0 ? "+" : "") + healAmount);
     }
 
     void HealRPC(float healAmount, Vector3 healingPoint, PhotonMessageInfo _info) => HealLogic(healAmount, healingPoint);
