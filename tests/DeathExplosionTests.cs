@@ -25,25 +25,20 @@ public class DeathExplosionTests {
     [Fact]
     public void InARoomGuestsGetTheBlastThroughTheParkedCarrier() {
         using (Harness game = new Harness(1)) {
-            List<string> sent = new List<string>();
-            PhotonNetwork.RpcSent += sent.Add;
-            try {
-                EnemyHealth enemy = Game.PlaceEnemy(1.5f);
-                PlayerAvatar.instance.transform.position = new Vector3(0, 0, 0.5f);
-                game.Run("die");
-                Assert.Equal(0, enemy.health);
-                Assert.DoesNotContain(sent, line => line.StartsWith("RPC TickEndRPC"));
-                game.Run("wait 0.75");
-                int view = PlayerAvatar.instance.photonView.ViewID;
-                int at = sent.FindIndex(line => line.StartsWith("RPC SetActivatorRPC -> Others"));
-                Assert.EndsWith("(" + view + ")", sent[at]);
-                Assert.StartsWith("RPC SetPositionRPC -> Others", sent[at + 1]);
-                Assert.Contains("((0.00, 0.00, 0.50),", sent[at + 1]);
-                Assert.StartsWith("RPC TickEndRPC -> Others", sent[at + 2]);
-                Assert.StartsWith("Destroy Item Grenade Explosive(Clone)", sent[at + 3]);
-            } finally {
-                PhotonNetwork.RpcSent -= sent.Add;
-            }
+            List<string> sent = game.Sent;
+            EnemyHealth enemy = Game.PlaceEnemy(1.5f);
+            PlayerAvatar.instance.transform.position = new Vector3(0, 0, 0.5f);
+            game.Run("die");
+            Assert.Equal(0, enemy.health);
+            Assert.DoesNotContain(sent, line => line.StartsWith("RPC TickEndRPC"));
+            game.Run("wait 0.75");
+            int view = PlayerAvatar.instance.photonView.ViewID;
+            int at = sent.FindIndex(line => line.StartsWith("RPC SetActivatorRPC -> Others"));
+            Assert.EndsWith("(" + view + ")", sent[at]);
+            Assert.StartsWith("RPC SetPositionRPC -> Others", sent[at + 1]);
+            Assert.Contains("((0.00, 0.00, 0.50),", sent[at + 1]);
+            Assert.StartsWith("RPC TickEndRPC -> Others", sent[at + 2]);
+            Assert.StartsWith("Destroy Item Grenade Explosive(Clone)", sent[at + 3]);
         }
     }
 

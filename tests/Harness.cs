@@ -11,12 +11,15 @@ using Xunit;
 sealed class Harness : IDisposable {
     public readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "hvs-tests", Guid.NewGuid().ToString("N"));
     public readonly List<string> Log = new List<string>();
+    /// <summary>Each RPC sent, as printed.</summary>
+    public readonly List<string> Sent = new List<string>();
     public readonly StringWriter Output = new StringWriter();
     public HostSession Session;
 
     public Harness(int roomGuests = -1, bool start = true, Action<string> prepare = null) {
         Directory.CreateDirectory(ConfigPath);
         BepInEx.Logging.Logger.LineWritten += Log.Add;
+        Photon.Pun.PhotonNetwork.RpcSent += Sent.Add;
         prepare?.Invoke(ConfigPath);
         if (start) Start(roomGuests);
     }
@@ -33,6 +36,7 @@ sealed class Harness : IDisposable {
 
     public void Dispose() {
         BepInEx.Logging.Logger.LineWritten -= Log.Add;
+        Photon.Pun.PhotonNetwork.RpcSent -= Sent.Add;
         UnityEngine.PlayerLoop.Reset();
     }
 }

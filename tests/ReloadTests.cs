@@ -42,22 +42,17 @@ public class ReloadTests {
     [Fact]
     public void InToggleModeAPressKeepsReloadingAndGuestsSeeTheDebit() {
         using (Harness game = new Harness(1)) {
-            List<string> sent = new List<string>();
-            PhotonNetwork.RpcSent += sent.Add;
-            try {
-                ShootThree(game);
-                InputManager.instance.expressionToggle = true;
-                ValuableObject valuable = Game.Grab(3500);
-                game.Run("press Alpha3", "wait 4.1");
-                Assert.Equal(1500f, Value(valuable));
-                Assert.Equal("7 / 8", Rounds(game));
-                Assert.Contains(sent, line => line.StartsWith("RPC HealRPC -> Others") && line.Contains("(-1000,"));
-                Assert.Contains(sent, line => line.StartsWith("RPC BreakRPC -> Others view " + valuable.GetComponent<PhotonView>().ViewID));
-                game.Run("press Alpha3", "wait 5");
-                Assert.Equal(1500f, Value(valuable));
-            } finally {
-                PhotonNetwork.RpcSent -= sent.Add;
-            }
+            List<string> sent = game.Sent;
+            ShootThree(game);
+            InputManager.instance.expressionToggle = true;
+            ValuableObject valuable = Game.Grab(3500);
+            game.Run("press Alpha3", "wait 4.1");
+            Assert.Equal(1500f, Value(valuable));
+            Assert.Equal("7 / 8", Rounds(game));
+            Assert.Contains(sent, line => line.StartsWith("RPC HealRPC -> Others") && line.Contains("(-1000,"));
+            Assert.Contains(sent, line => line.StartsWith("RPC BreakRPC -> Others view " + valuable.GetComponent<PhotonView>().ViewID));
+            game.Run("press Alpha3", "wait 5");
+            Assert.Equal(1500f, Value(valuable));
         }
     }
 

@@ -48,32 +48,27 @@ public class ShotgunTests {
     [Fact]
     public void InARoomTheShotIsShownToGuestsAndItsEmitterCannotBeTakenAndAJoinRestartsTheIconWait() {
         using (Harness game = new Harness(1)) {
-            List<string> rpcs = new List<string>();
-            PhotonNetwork.RpcSent += rpcs.Add;
-            try {
-                game.Run("hold R", "wait 6", "press E", "wait 0.5");
-                PhysGrabber grabber = PhysGrabber.instance;
-                Vector3 puller = grabber.physGrabPointPullerPosition;
-                PlayerAvatarRightArm arm = PlayerAvatar.instance.GetComponentInChildren<PlayerAvatarRightArm>();
-                Assert.Equal(arm.grabberTransform.position + Vector3.forward * 0.35f, (Vector3)grabber.GetComponent<PhotonView>().LastWritten[1]);
-                Assert.Equal(puller, grabber.physGrabPointPullerPosition);
-                game.Run("wait 0.5");
-                Assert.Contains(rpcs, line => line.StartsWith("RPC GrabLinkRPC -> Others"));
-                Assert.Contains(rpcs, line => line.StartsWith("RPC PhysGrabBeamActivateRPC -> Others"));
-                Assert.Contains(rpcs, line => line.StartsWith("RPC ShootRPC -> All"));
-                ItemGun emitter = Emitter();
-                emitter.GetComponent<ItemEquippable>().RequestEquip(2);
-                Assert.False(emitter.GetComponent<ItemEquippable>().equipped);
-                emitter.GetComponent<PhotonView>().RPC("GrabStartedRPC", RpcTarget.All, PlayerAvatar.instance.photonView.ViewID);
-                game.Run("wait 0.1");
-                Assert.Null(Emitter());
-                game.Log.Clear();
-                game.Run("join", "press E");
-                Assert.True(game.Logged("icon preparation started; wait=5s; peers=1,2,3"));
-                Assert.True(game.Logged("Shot skipped: preparing normal shotgun icons."));
-            } finally {
-                PhotonNetwork.RpcSent -= rpcs.Add;
-            }
+            List<string> rpcs = game.Sent;
+            game.Run("hold R", "wait 6", "press E", "wait 0.5");
+            PhysGrabber grabber = PhysGrabber.instance;
+            Vector3 puller = grabber.physGrabPointPullerPosition;
+            PlayerAvatarRightArm arm = PlayerAvatar.instance.GetComponentInChildren<PlayerAvatarRightArm>();
+            Assert.Equal(arm.grabberTransform.position + Vector3.forward * 0.35f, (Vector3)grabber.GetComponent<PhotonView>().LastWritten[1]);
+            Assert.Equal(puller, grabber.physGrabPointPullerPosition);
+            game.Run("wait 0.5");
+            Assert.Contains(rpcs, line => line.StartsWith("RPC GrabLinkRPC -> Others"));
+            Assert.Contains(rpcs, line => line.StartsWith("RPC PhysGrabBeamActivateRPC -> Others"));
+            Assert.Contains(rpcs, line => line.StartsWith("RPC ShootRPC -> All"));
+            ItemGun emitter = Emitter();
+            emitter.GetComponent<ItemEquippable>().RequestEquip(2);
+            Assert.False(emitter.GetComponent<ItemEquippable>().equipped);
+            emitter.GetComponent<PhotonView>().RPC("GrabStartedRPC", RpcTarget.All, PlayerAvatar.instance.photonView.ViewID);
+            game.Run("wait 0.1");
+            Assert.Null(Emitter());
+            game.Log.Clear();
+            game.Run("join", "press E");
+            Assert.True(game.Logged("icon preparation started; wait=5s; peers=1,2,3"));
+            Assert.True(game.Logged("Shot skipped: preparing normal shotgun icons."));
         }
     }
 

@@ -50,22 +50,17 @@ public class TumbleTests {
     [Fact]
     public void InARoomObserversGetTheTumbleWithoutPlayerInputAndTheSmokeThroughTheVase() {
         using (Harness game = new Harness(1)) {
-            List<string> sent = new List<string>();
-            PhotonNetwork.RpcSent += sent.Add;
-            try {
-                game.Run("wait 1");
-                Assert.Contains(sent, line => line.StartsWith("RPC DollarValueSetRPC -> All"));
-                sent.Clear();
-                game.Run("press Q");
-                Assert.Equal("RPC TumbleSetRPC -> Others view " + PlayerAvatar.instance.photonView.ViewID + " (True, False)", sent[0]);
-                Assert.True(PlayerAvatar.instance.isTumbling);
-                Assert.Equal(0, PlayerAvatar.instance.playerAvatarVisuals.powerupEffects);
-                Assert.Equal(3, sent.Count(line => line.StartsWith("RPC SetPositionRPC -> Others")));
-                Assert.Equal(3, sent.Count(line => line.StartsWith("RPC BreakRPC -> Others")));
-                Assert.StartsWith("RPC BreakRPC", sent[2]);
-            } finally {
-                PhotonNetwork.RpcSent -= sent.Add;
-            }
+            List<string> sent = game.Sent;
+            game.Run("wait 1");
+            Assert.Contains(sent, line => line.StartsWith("RPC DollarValueSetRPC -> All"));
+            sent.Clear();
+            game.Run("press Q");
+            Assert.Equal("RPC TumbleSetRPC -> Others view " + PlayerAvatar.instance.photonView.ViewID + " (True, False)", sent[0]);
+            Assert.True(PlayerAvatar.instance.isTumbling);
+            Assert.Equal(0, PlayerAvatar.instance.playerAvatarVisuals.powerupEffects);
+            Assert.Equal(3, sent.Count(line => line.StartsWith("RPC SetPositionRPC -> Others")));
+            Assert.Equal(3, sent.Count(line => line.StartsWith("RPC BreakRPC -> Others")));
+            Assert.StartsWith("RPC BreakRPC", sent[2]);
         }
     }
 

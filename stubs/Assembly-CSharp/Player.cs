@@ -51,7 +51,7 @@ public class PlayerAvatar : MonoBehaviour {
         isDisabled = true;
         Debug.Log(playerName + " died");
         // The body drops into the death pose, away from where it stood.
-        transform.position += Vector3.down * 0.5f;
+        transform.position -= Vector3.up * 0.5f;
     }
 
     /// <summary>An extra jump shows the powerup effect and plays its sound.</summary>
@@ -109,7 +109,7 @@ public class PlayerController : MonoBehaviour {
     int JumpExtra;
     int JumpExtraCurrent;
     public bool Sliding, Crouching, sprinting, moving, CanInteract = true, DebugEnergy;
-    public float EnergyStart = 40f, EnergyCurrent = 40f;
+    public float EnergyCurrent = 40f;
     public float SlideTime = 0.4f, MoveSpeed = 2.5f, SprintSpeed = 5f, CrouchTimeMin = 0.2f;
     public float JumpForce = 5f;
     float crouchOverrideTimer, verticalSpeed;

@@ -11,16 +11,13 @@ namespace Photon.Realtime {
 public sealed class Player {
     public int ActorNumber { get; }
     public string NickName { get; set; }
-    public bool IsLocal => ReferenceEquals(this, Photon.Pun.PhotonNetwork.LocalPlayer);
     public bool IsMasterClient => ActorNumber == 1;
-    public string UserId => "steam-" + ActorNumber;
     public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
     public override string ToString() => "#" + ActorNumber + " " + NickName;
 }
 
 public sealed class Room {
     public string Name { get; }
-    public int PlayerCount => Photon.Pun.PhotonNetwork.PlayerList.Length;
     public Room(string name) { Name = name; }
 }
 }
@@ -102,7 +99,6 @@ public static class PhotonNetwork {
     public static Player LocalPlayer { get; private set; } = new Player(1, "Host");
     public static Player[] PlayerList { get; private set; } = new Player[0];
     public static bool IsMasterClient => true;
-    public static bool OfflineMode => !InRoom;
     /// <summary>Each RPC sent, as printed.</summary>
     public static event Action<string> RpcSent;
 

@@ -68,9 +68,6 @@ public static class Physics {
     }
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) =>
-        Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 }
 
 public abstract class Collider : Component {
@@ -130,19 +127,14 @@ public sealed class BoxCollider : Collider {
 public sealed class Rigidbody : Component {
     public bool isKinematic, useGravity = true, detectCollisions = true;
     public Vector3 velocity, angularVelocity;
-    public float mass = 1f;
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-    public void MovePosition(Vector3 p) => transform.position = p;
-    public void MoveRotation(Quaternion r) => transform.rotation = r;
-    public void AddForce(Vector3 force) { if (!isKinematic) velocity += force / mass; }
 }
 
 public class Renderer : Component { public bool enabled = true; }
 public sealed class MeshRenderer : Renderer { }
 
 public sealed class Camera : Behaviour {
-    public static Camera main => FindObjectOfType<Camera>();
     /// <summary>The camera's forward ray; the viewport point is taken as the screen centre.</summary>
     public Ray ViewportPointToRay(Vector3 viewport) => new Ray(transform.position, transform.forward);
 }
@@ -157,7 +149,6 @@ public sealed class Texture2D : Texture {
     public static Texture2D whiteTexture { get; } = new Texture2D();
 }
 public class Material : Object { }
-public class AudioClip : Object { }
 }
 
 namespace UnityEngine.Networking {

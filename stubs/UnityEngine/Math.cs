@@ -6,7 +6,6 @@ public struct Vector2 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new Vector2(0, 0);
-    public static Vector2 one => new Vector2(1, 1);
     public override string ToString() => $"({x:0.00}, {y:0.00})";
 }
 
@@ -16,7 +15,6 @@ public struct Vector3 {
     public static Vector3 zero => new Vector3(0, 0, 0);
     public static Vector3 one => new Vector3(1, 1, 1);
     public static Vector3 up => new Vector3(0, 1, 0);
-    public static Vector3 down => new Vector3(0, -1, 0);
     public static Vector3 forward => new Vector3(0, 0, 1);
     public static Vector3 back => new Vector3(0, 0, -1);
     public static Vector3 right => new Vector3(1, 0, 0);
@@ -76,7 +74,6 @@ public struct Quaternion {
         if (u.y > f.z) { float s = (float)Math.Sqrt(1 + u.y - r.x - f.z) * 2; return new Quaternion((u.x + r.y) / s, s / 4, (f.y + u.z) / s, (f.x - r.z) / s); }
         float s2 = (float)Math.Sqrt(1 + f.z - r.x - u.y) * 2; return new Quaternion((f.x + r.z) / s2, (f.y + u.z) / s2, s2 / 4, (r.y - u.x) / s2);
     }
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00}, {w:0.00})";
 }
 
@@ -105,7 +102,6 @@ public static class Mathf {
     public static float Clamp01(float v) => Clamp(v, 0, 1);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Sin(float f) => (float)Math.Sin(f);
-    public static float Abs(float f) => Math.Abs(f);
     public static float MoveTowards(float current, float target, float step) => Math.Abs(target - current) <= step ? target : current + Math.Sign(target - current) * step;
 }
 
@@ -113,6 +109,5 @@ public static class Random {
     static readonly System.Random source = new System.Random(1);
     public static float value => (float)source.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
-    public static int Range(int min, int max) => source.Next(min, max);
 }
 }

@@ -59,7 +59,6 @@ public sealed class GameObject : Object {
     /// <summary>Prefabs and other assets: they never wake, update or show in searches; Instantiate makes live copies.</summary>
     public bool isAsset;
     public int layer;
-    public string tag = "Untagged";
     public Transform transform { get; private set; }
 
     public GameObject() : this("New Game Object") { }
@@ -113,7 +112,6 @@ public sealed class GameObject : Object {
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
     public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
     internal IEnumerable<GameObject> Tree(bool includeInactive) {
         if (!includeInactive && !activeInHierarchy) yield break;
@@ -126,7 +124,6 @@ public sealed class GameObject : Object {
         for (Transform t = transform; t != null; t = t.parent) { T found = t.gameObject.GetComponent<T>(); if (found != null) return found; }
         return default(T);
     }
-    public bool CompareTag(string value) => tag == value;
 
     internal static GameObject CloneTree(GameObject source, Transform parent) {
         Dictionary<Object, Object> map = new Dictionary<Object, Object>();
@@ -179,12 +176,9 @@ public class Component : Object {
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string value) => gameObject.CompareTag(value);
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -222,7 +216,6 @@ public class MonoBehaviour : Behaviour {
     public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
     public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
     public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
-    public static void print(object message) => Debug.Log(message);
 }
 
 public sealed class Coroutine {

@@ -123,7 +123,6 @@ public static class Time {
     public static float unscaledTime { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
     public static float timeScale { get; set; } = 1f;
     internal static void Advance(float unscaled) {

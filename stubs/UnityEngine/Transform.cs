@@ -42,12 +42,10 @@ public class Transform : Component {
         Vector3 s = lossyScale, v = Quaternion.Inverse(rotation) * (world - position);
         return new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public bool IsChildOf(Transform other) {
         for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true;
         return false;
     }
-    public Transform Find(string childName) => children.Find(c => c.name == childName);
 }
 
 public sealed class RectTransform : Transform {
