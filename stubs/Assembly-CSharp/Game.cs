@@ -236,7 +236,7 @@ public static class Game {
         explosion.explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
         GameObject effect = Prefab("Part Prefab Explosion", typeof(HurtCollider));
         Resources.Register("Effects/Part Prefab Explosion", effect);
-        typeof(ParticleScriptExplosion).GetField("explosionPrefab", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(explosion, effect);
+        explosion.explosionPrefab = effect;
         stats.items.Add(Catalog("Item Grenade Explosive", grenade));
 
         GameObject particles = Prefab("Phys Object Particles", typeof(PhysObjectParticles));

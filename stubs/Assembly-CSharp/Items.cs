@@ -161,7 +161,7 @@ public class ItemGun : MonoBehaviour {
 }
 
 public class ValuableObject : MonoBehaviour {
-    float dollarValueCurrent;
+    internal float dollarValueCurrent;
     bool dollarValueSet;
     public float dollarValueOriginal;
 
@@ -202,7 +202,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour {
 
     void HealLogic(float healAmount, Vector3 healingPoint) {
         if (!valuableObject) return;
-        FieldAccess.Add(valuableObject, "dollarValueCurrent", healAmount);
+        valuableObject.dollarValueCurrent += healAmount;
         Debug.Log(name + " value " + (healAmount >= 0 ? "+" : "") + healAmount);
     }
 
@@ -218,15 +218,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour {
     }
 }
 
-static class FieldAccess {
-    internal static void Set(object target, string field, object value) =>
-        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
-    internal static void Add(object target, string field, float amount) {
-        System.Reflection.FieldInfo f = target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        f.SetValue(target, (float)f.GetValue(target) + amount);
-    }
-}
-
 public class ExplosionPreset : ScriptableObject {
     public float explosionRadius = 3f;
     public int explosionDamage = 100;
@@ -236,7 +227,7 @@ public class ExplosionPreset : ScriptableObject {
 /// <summary>An explosion: spawns its effect and hurts what stands in its radius, crediting playerCausingHurtOverride.</summary>
 public class ParticleScriptExplosion : MonoBehaviour {
     public ExplosionPreset explosionPreset;
-    GameObject explosionPrefab;
+    internal GameObject explosionPrefab;
     PlayerAvatar playerCausingHurtOverride;
 
     public void Spawn(Vector3 position) {

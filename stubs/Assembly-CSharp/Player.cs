@@ -36,8 +36,8 @@ public class PlayerAvatar : MonoBehaviour {
         if (!stats || !isLocal) return;
         stats.playerUpgradeLaunch.TryGetValue(steamID, out int launch);
         stats.playerUpgradeExtraJump.TryGetValue(steamID, out int jumps);
-        FieldAccess.Set(tumble, "tumbleLaunch", launch);
-        FieldAccess.Set(PlayerController.instance, "JumpExtra", jumps);
+        tumble.tumbleLaunch = launch;
+        PlayerController.instance.JumpExtra = jumps;
     }
 
     public void PlayerDeath(int enemyIndex) {
@@ -106,7 +106,7 @@ public class PlayerController : MonoBehaviour {
     bool CanSlide = true;
     Vector3 SlideDirection;
     Vector3 SlideDirectionCurrent;
-    int JumpExtra;
+    internal int JumpExtra;
     int JumpExtraCurrent;
     public bool Sliding, Crouching, sprinting, moving, CanInteract = true, DebugEnergy;
     public float EnergyCurrent = 40f;
@@ -162,7 +162,7 @@ public class PlayerController : MonoBehaviour {
 public class PlayerTumble : MonoBehaviour {
     public PlayerAvatar playerAvatar;
     public PhotonView photonView;
-    int tumbleLaunch;
+    internal int tumbleLaunch;
     bool setup;
     float launchTimer, tumbleTimer;
     Vector3 launchVelocity;
