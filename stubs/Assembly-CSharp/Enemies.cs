@@ -145,6 +145,10 @@ public class InfoTextTrigger : MonoBehaviour {
         HealthUI hud = FindObjectOfType<HealthUI>();
         if (hud) hud.prompt = active ? infoTextLocalized : "";
     }
+    void OnDestroy() {
+        HealthUI hud = FindObjectOfType<HealthUI>();
+        if (hud) hud.prompt = "";
+    }
 }
 
 public class CosmeticShopMachine : MonoBehaviour {
