@@ -92,7 +92,8 @@ public static class Game {
         GameObject host = new GameObject(kind, typeof(Enemy)) { layer = LayerMask.NameToLayer("Enemy") };
         host.transform.position = player.transform.position + player.transform.forward * 1.5f + Vector3.up;
         Enemy enemy = host.GetComponent<Enemy>();
-        switch (kind.ToLowerInvariant()) {
+        string key = kind.ToLowerInvariant();
+        switch (key) {
             case "gas": host.AddComponent<EnemyHeartHuggerGasChecker>().enemy = enemy; break;
             case "trudge":
                 host.AddComponent<EnemySlowWalker>();
@@ -108,11 +109,11 @@ public static class Game {
             case "spewer": EnemySlowMouth spewer = host.AddComponent<EnemySlowMouth>(); spewer.playerTarget = player; spewer.UpdateState(EnemySlowMouth.State.Discharge); break;
             case "bowtie":
             case "tricycle":
-                if (kind == "bowtie") host.AddComponent<EnemyBowtie>(); else host.AddComponent<EnemyTricycle>();
+                if (key == "bowtie") host.AddComponent<EnemyBowtie>(); else host.AddComponent<EnemyTricycle>();
                 HurtCollider blow = Child(host, "Hurt Collider", typeof(HurtCollider)).GetComponent<HurtCollider>();
                 blow.enemyHost = enemy;
                 blow.radius = 2f;
-                blow.playerDamage = kind == "bowtie" ? 0 : 20;
+                blow.playerDamage = key == "bowtie" ? 0 : 20;
                 blow.playerHitForce = 10f;
                 blow.playerTumbleTime = 2f;
                 break;
