@@ -17,7 +17,9 @@ public class DeathExplosionTests {
             enemy = Game.PlaceEnemy(1.5f);
             game.Run("die");
             Assert.Equal(100, enemy.health);
-            game.Run("stage", "die");
+            game.Run("stage");
+            enemy = Game.PlaceEnemy(1.5f);
+            game.Run("die");
             Assert.Equal(0, enemy.health);
         }
     }

@@ -6,6 +6,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public class HealthUI : MonoBehaviour {
     public TextMeshProUGUI text, promptText;
@@ -34,6 +35,8 @@ public static class Game {
         health.GetComponent<TextMeshProUGUI>().font = new TMP_FontAsset { name = "Game font" };
         GameObject prompt = new GameObject("Prompt", typeof(RectTransform), typeof(TextMeshProUGUI));
         prompt.transform.SetParent(canvas.transform, false);
+        Object.DontDestroyOnLoad(managers);
+        Object.DontDestroyOnLoad(canvas);
         HealthUI ui = canvas.AddComponent<HealthUI>();
         ui.text = health.GetComponent<TextMeshProUGUI>();
         ui.promptText = prompt.GetComponent<TextMeshProUGUI>();
@@ -41,8 +44,9 @@ public static class Game {
         for (int i = 0; i < roomGuests; i++) Join();
     }
 
-    /// <summary>The run moves to a new generated level; every avatar spawns there alive.</summary>
+    /// <summary>The run moves to a new generated level: its scene loads, which keeps only the managers, the HUD and the avatars; every avatar spawns there alive.</summary>
     public static void NewStage() {
+        SceneManager.LoadScene("Level");
         if (LevelGenerator.Instance) Object.Destroy(LevelGenerator.Instance.gameObject);
         new GameObject("Level", typeof(LevelGenerator)).GetComponent<LevelGenerator>().Generated = true;
         if (!PlayerAvatar.instance) SpawnAvatar("Host", true, PhotonNetwork.LocalPlayer);
@@ -165,6 +169,7 @@ public static class Game {
         GameObject root = new GameObject("Player " + name, typeof(PhotonView), typeof(PlayerAvatar), typeof(PlayerHealth), typeof(PlayerTumble), typeof(BoxCollider)) { layer = LayerMask.NameToLayer("Player") };
         root.GetComponent<BoxCollider>().center = Vector3.up;
         root.GetComponent<BoxCollider>().size = new Vector3(0.6f, 2f, 0.6f);
+        Object.DontDestroyOnLoad(root);
         PlayerAvatar avatar = root.GetComponent<PlayerAvatar>();
         avatar.playerName = name;
         avatar.isLocal = local;
@@ -195,6 +200,7 @@ public static class Game {
             PhysGrabber.instance = avatar.physGrabber;
             grabber.GetComponent<PhotonView>().ObservedComponents.Add(avatar.physGrabber);
             GameObject controller = new GameObject("Controller", typeof(Rigidbody), typeof(PlayerCollisionController));
+            Object.DontDestroyOnLoad(controller);
             PlayerController control = controller.AddComponent<PlayerController>();
             control.playerAvatarScript = avatar;
             control.rb = controller.GetComponent<Rigidbody>();

@@ -22,7 +22,7 @@ public class Object {
     /// <summary>Takes effect at the end of the frame, or after the given seconds.</summary>
     public static void Destroy(Object obj, float t = 0f) { if (obj) PlayerLoop.ScheduleDestroy(obj, t); }
     public static void DestroyImmediate(Object obj) { if (obj) PlayerLoop.DestroyNow(obj); }
-    public static void DontDestroyOnLoad(Object obj) { }
+    public static void DontDestroyOnLoad(Object obj) { ((obj as Component)?.gameObject ?? (GameObject)obj).keptOnLoad = true; }
 
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, position, rotation, null);
@@ -52,12 +52,14 @@ public class ScriptableObject : Object {
 }
 
 public class MissingComponentException : Exception { public MissingComponentException(string message) : base(message) { } }
+public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 
 public sealed class GameObject : Object {
     internal readonly List<Component> components = new List<Component>();
     bool activeSelfFlag = true;
     /// <summary>Prefabs and other assets: they never wake, update or show in searches; Instantiate makes live copies.</summary>
     public bool isAsset;
+    internal bool keptOnLoad;
     public int layer;
     public Transform transform { get; private set; }
 
@@ -81,6 +83,7 @@ public sealed class GameObject : Object {
     internal bool Asleep => isAsset || (transform.root.gameObject.isAsset);
 
     public void SetActive(bool value) {
+        if (destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
         if (activeSelfFlag == value) return;
         List<Behaviour> wasOn = value ? null : AllBehaviours().Where(b => b.isActiveAndEnabled).ToList();
         activeSelfFlag = value;

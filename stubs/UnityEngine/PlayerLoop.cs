@@ -156,3 +156,12 @@ public static class Resources {
     public static T Load<T>(string path) where T : Object => assets.TryGetValue(path, out Object found) ? found as T : null;
 }
 }
+
+namespace UnityEngine.SceneManagement {
+public static class SceneManager {
+    /// <summary>A single-mode load: at the end of the frame every root object that DontDestroyOnLoad did not keep is destroyed.</summary>
+    public static void LoadScene(string sceneName) {
+        foreach (GameObject g in PlayerLoop.Live().Where(g => g.transform.parent == null && !g.keptOnLoad)) Object.Destroy(g);
+    }
+}
+}
