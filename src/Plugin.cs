@@ -251,6 +251,8 @@ public sealed class Plugin : BaseUnityPlugin {
 		// Throws when the UI assembly is missing; the caller's catch turns that into a throttled
 		// warning.
 		Type rawImageType = Type.GetType("UnityEngine.UI.RawImage, UnityEngine.UI", true);
+		// A scene load destroys the old canvas; its bars are dropped before the new ones are listed.
+		DestroyAmmoHud();
 		GameObject canvasObject = new GameObject("HostVeteranSurvivor Ammo Canvas", typeof(RectTransform), typeof(Canvas));
 		ammoCanvas = canvasObject.GetComponent<Canvas>();
 		ammoCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
