@@ -47,7 +47,6 @@ public static class Game {
     /// <summary>The run moves to a new generated level: its scene loads, which keeps only the managers, the HUD and the avatars; every avatar spawns there alive.</summary>
     public static void NewStage() {
         SceneManager.LoadScene("Level");
-        if (LevelGenerator.Instance) Object.Destroy(LevelGenerator.Instance.gameObject);
         new GameObject("Level", typeof(LevelGenerator)).GetComponent<LevelGenerator>().Generated = true;
         if (!PlayerAvatar.instance) SpawnAvatar("Host", true, PhotonNetwork.LocalPlayer);
         PlayerAvatar.instance.Spawn(Vector3.zero);
