@@ -1,10 +1,5 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using HostRoleSelector;
-using Photon.Pun;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using HostRoleSelector;
 using Photon.Pun;
-using REPOLib.Modules;
 using UnityEngine;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 namespace HostVeteranSurvivor
 {
 [HarmonyPatch(typeof(PlayerTumble),nameof(PlayerTumble.TumbleSetRPC))]

@@ -1,19 +1,8 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using HostRoleSelector;
 using Photon.Pun;
-using Photon.Realtime;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.Networking;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
-using MonoBehaviourPunExtensions = Photon.Pun.MonoBehaviourPunCallbacks;
 namespace HostVeteranSurvivor
 {
 internal static class ShotGeometry

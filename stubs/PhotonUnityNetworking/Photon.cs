@@ -86,11 +86,6 @@ public class PhotonView : MonoBehaviour {
     }
 }
 
-public class MonoBehaviourPun : MonoBehaviour {
-    public PhotonView photonView => GetComponent<PhotonView>();
-}
-public class MonoBehaviourPunCallbacks : MonoBehaviourPun { }
-
 /// <summary>The network state: solo unless a room was created; this machine is always the master.</summary>
 public static class PhotonNetwork {
     static int nextViewId = 1, nextActor = 2;

@@ -150,8 +150,3 @@ public sealed class Texture2D : Texture {
 }
 public class Material : Object { }
 }
-
-namespace UnityEngine.Networking {
-/// <summary>The engine's web request type; src/ only names its namespace.</summary>
-public sealed class UnityWebRequest { }
-}
