@@ -50,7 +50,7 @@ internal sealed class ReloadRules
     internal bool Tick(object current,float value,int ammo,double now,int cost=1000)
     {
         // Non-finite input, a value below cost, or ammo of 8 or more never fires.
-        if(current==null||float.IsNaN(value)||float.IsInfinity(value)||cost<1||value<cost||ammo>=8||
+        if(current==null||float.IsNaN(value)||float.IsInfinity(value)||cost<1||value<cost||ammo>=AmmoRules.Capacity||
             double.IsNaN(now)||double.IsInfinity(now))return false;
         // After the first fire it fires at most once per IntervalSeconds. Firing at now=10 blocks
         // until 14.

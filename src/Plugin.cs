@@ -10,7 +10,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 
-[BepInPlugin("local.dramerex.hostveteransurvivor", "Host Veteran Survivor", "1.7.2")]
+[BepInPlugin(PluginId, "Host Veteran Survivor", "1.7.2")]
 [BepInDependency("REPOLib", "4.2.0")]
 [BepInDependency("local.dramerex.hostroleselector", "1.0.0")]
 [BepInIncompatibility("local.dramerex.hostunarmedshotgun")]
@@ -228,7 +228,7 @@ public sealed class Plugin : BaseUnityPlugin {
 			}
 			if (ammoNumber) {
 				// The maximum of 8 is fixed here and matches the eight round bars built below.
-				SetHudProperty(ammoNumber, "text", ammo.Remaining + " / " + 8);
+				SetHudProperty(ammoNumber, "text", ammo.Remaining + " / " + AmmoRules.Capacity);
 			}
 		} catch (Exception ex) {
 			DestroyAmmoHud();
@@ -272,7 +272,7 @@ public sealed class Plugin : BaseUnityPlugin {
 		CreateAmmoGraphic(rawImageType, "Top border", new Vector2(0f, 58f), new Vector2(210f, 4f), ammoColor);
 		CreateAmmoGraphic(rawImageType, "Left border", new Vector2(0f, 4f), new Vector2(4f, 54f), ammoColor);
 		CreateAmmoGraphic(rawImageType, "Right border", new Vector2(206f, 4f), new Vector2(4f, 54f), ammoColor);
-		for (int round = 0; round < 8; round++) {
+		for (int round = 0; round < AmmoRules.Capacity; round++) {
 			// Round spacing of 22.875 times 7 plus a 20.575 width ends at x 194.7, leaving the
 			// same 14-unit margin on the right.
 			ammoBars.Add(CreateAmmoGraphic(rawImageType, "Round " + (round + 1), new Vector2(14f + round * 22.875f, 15f), new Vector2(20.575f, 32f), ammoColor));
@@ -285,7 +285,7 @@ public sealed class Plugin : BaseUnityPlugin {
 		CreateAmmoGraphic(rawImageType, "Dodge top border", new Vector2(-123f, 29f), new Vector2(105f, 2f), dodgeColor);
 		CreateAmmoGraphic(rawImageType, "Dodge left border", new Vector2(-123f, 2f), new Vector2(2f, 27f), dodgeColor);
 		CreateAmmoGraphic(rawImageType, "Dodge right border", new Vector2(-20f, 2f), new Vector2(2f, 27f), dodgeColor);
-		for (int charge = 0; charge < 8; charge++) {
+		for (int charge = 0; charge < DodgeEnergyRules.Capacity; charge++) {
 			// Charge spacing of 11.4375 times 7 plus a 10.2875 width puts the eight charges
 			// between x -116 and -25.6.
 			dodgeEnergyBars.Add(CreateAmmoGraphic(rawImageType, "Dodge charge " + (charge + 1), new Vector2(-116f + charge * 11.4375f, 7.5f), new Vector2(10.2875f, 16f), dodgeColor));
@@ -1550,9 +1550,9 @@ public sealed class Plugin : BaseUnityPlugin {
 				bonusController = controller;
 				bonusTumble = tumble;
 			}
-			bonusLaunch.SetValue(tumble, 1);
-			bonusJump.SetValue(controller, 1);
-			bonusJumpRemaining.SetValue(controller, Math.Min((int)bonusJumpRemaining.GetValue(controller), 1));
+			bonusLaunch.SetValue(tumble, TumbleEffectRules.VeteranUpgradeLevel);
+			bonusJump.SetValue(controller, TumbleEffectRules.VeteranUpgradeLevel);
+			bonusJumpRemaining.SetValue(controller, Math.Min((int)bonusJumpRemaining.GetValue(controller), TumbleEffectRules.VeteranUpgradeLevel));
 		} catch (Exception ex) {
 			// After one failure the bonus is not tried again for the rest of the session.
 			bonusFailed = true;
@@ -1658,12 +1658,12 @@ public sealed class Plugin : BaseUnityPlugin {
 				tumbleSmokeRetryAt = Time.unscaledTime + 3f;
 				// A vase valuable provides a networked break-smoke emitter that guests already
 				// have.
-				GameObject carrierPrefab = Resources.Load<GameObject>("Valuables/03 Medium/Valuable Manor Vase");
+				GameObject carrierPrefab = Resources.Load<GameObject>(SmokeProxyRules.ResourcePath);
 				if (!carrierPrefab) {
-					throw new MissingMemberException("Smoke carrier resource missing: Valuables/03 Medium/Valuable Manor Vase");
+					throw new MissingMemberException("Smoke carrier resource missing: " + SmokeProxyRules.ResourcePath);
 				}
 				PrefabRef carrierRef = new PrefabRef();
-				carrierRef.SetPrefab(carrierPrefab, "Valuables/03 Medium/Valuable Manor Vase");
+				carrierRef.SetPrefab(carrierPrefab, SmokeProxyRules.ResourcePath);
 				PhysGrabObjectImpactDetector template = carrierPrefab.GetComponent<PhysGrabObjectImpactDetector>();
 				if (!template || template.particleDisable || template.particleBreakSmokeDisable) {
 					throw new InvalidOperationException("Smoke proxy prefab has no enabled break-smoke emitter.");
@@ -1700,7 +1700,7 @@ public sealed class Plugin : BaseUnityPlugin {
 				tumbleSmokeDetector = tumbleSmokeProxy.GetComponent<PhysGrabObjectImpactDetector>();
 				tumbleSmokeValueInitialized = false;
 				tumbleSmokeReadyAt = Time.unscaledTime + 0.75f;
-				Logger.LogInfo("[TumbleSmoke] Carrier spawned from Valuables/03 Medium/Valuable Manor Vase; view=" + network.ViewId(tumbleSmokeProxy));
+				Logger.LogInfo("[TumbleSmoke] Carrier spawned from " + SmokeProxyRules.ResourcePath + "; view=" + network.ViewId(tumbleSmokeProxy));
 			}
 			string roster = SemiFunc.IsMultiplayer() ? network.Roster(out _) : "solo";
 			if (roster != tumbleSmokeRoster) {
