@@ -143,7 +143,7 @@ public sealed class Plugin : BaseUnityPlugin {
 	private static readonly FieldInfo reloadValuable = AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "valuableObject");
 	private static readonly FieldInfo reloadValue = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
 	private static readonly FieldInfo reloadReady = AccessTools.Field(typeof(ValuableObject), "dollarValueSet");
-	private static readonly MethodInfo reloadLogic = AccessTools.Method(typeof(PhysGrabObjectImpactDetector), "HealLogic", new Type[] { typeof(float), typeof(Vector3) }, null);
+	private static readonly MethodInfo reloadLogic = AccessTools.Method(typeof(PhysGrabObjectImpactDetector), "HealLogic", new Type[] { typeof(float), typeof(Vector3) });
 	private static readonly FieldInfo reloadBreakLevel = AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "breakLevelLight");
 	private static readonly FieldInfo reloadToggleList = AccessTools.Field(typeof(PlayerExpression), "inputToggleList");
 	private static readonly FieldInfo reloadTogglePending = AccessTools.Field(typeof(PlayerExpression), "inputToggleListNew");
@@ -165,7 +165,7 @@ public sealed class Plugin : BaseUnityPlugin {
 		}
 		// Counters are keyed to the room in multiplayer and to the run manager in solo, so a new
 		// session or stage starts fresh counts.
-		object session = SemiFunc.IsMultiplayer() ? network?.Room : (object)RunManager.instance;
+		object session = SemiFunc.IsMultiplayer() ? network?.Room : RunManager.instance;
 		ammo.Observe(session, SemiFunc.RunIsLevel() ? LevelGenerator.Instance : null);
 		dodgeEnergy.Observe(session, SemiFunc.RunIsLevel() ? LevelGenerator.Instance : null);
 	}
@@ -409,7 +409,7 @@ public sealed class Plugin : BaseUnityPlugin {
 			if (!LevelGenerator.Instance || !LevelGenerator.Instance.Generated) {
 				return;
 			}
-			object room = SemiFunc.IsMultiplayer() ? network.Room : (object)RunManager.instance;
+			object room = SemiFunc.IsMultiplayer() ? network.Room : RunManager.instance;
 			if (!deathExplosionUses.TryConsume(LevelGenerator.Instance, room, HasNearbyLivingAlly(player, position))) {
 				return;
 			}
@@ -1645,7 +1645,7 @@ public sealed class Plugin : BaseUnityPlugin {
 			return;
 		}
 		try {
-			object room = SemiFunc.IsMultiplayer() ? network.Room : (object)RunManager.instance;
+			object room = SemiFunc.IsMultiplayer() ? network.Room : RunManager.instance;
 			if (tumbleSmokeStage != (object)LevelGenerator.Instance || tumbleSmokeRoom != room) {
 				CleanupTumbleSmokeProxy();
 				tumbleSmokeStage = LevelGenerator.Instance;
@@ -1937,7 +1937,7 @@ public sealed class Plugin : BaseUnityPlugin {
 				reloadRules.Reset();
 				return;
 			}
-			object session = SemiFunc.IsMultiplayer() ? network?.Room : (object)RunManager.instance;
+			object session = SemiFunc.IsMultiplayer() ? network?.Room : RunManager.instance;
 			if (reloadSession != session || reloadStage != (object)LevelGenerator.Instance) {
 				reloadRules.Reset();
 				reloadSession = session;
