@@ -94,11 +94,11 @@ static class ProxyInteractionGuard
         {
             var plugin=Plugin.Current;
             if(!plugin||!instance)return true;
-            var value=instance.gameObject;
-            owned=plugin.OwnsProxy(value);
+            var target=instance.gameObject;
+            owned=plugin.OwnsProxy(target);
             if(!owned)return true;
 
-            if(cancelGrab)plugin.CancelProxyGrab(value);
+            if(cancelGrab)plugin.CancelProxyGrab(target);
             return false;
         }
         catch(Exception e)
@@ -128,12 +128,11 @@ static class ObserverArmAimPatch
     {
         __state=default(SavedAim);
         var plugin=Plugin.Current;
-        var state=default(Vector3);
         // Only outgoing serialization is altered, so only observers see the corrected aim.
-        if(!plugin||!(bool)IsWriting.GetValue(__0)||!plugin.TryObserverAim(__instance,out state))return;
+        if(!plugin||!(bool)IsWriting.GetValue(__0)||!plugin.TryObserverAim(__instance,out var aim))return;
         __state.Position=__instance.physGrabPointPullerPosition;
         __state.Changed=true;
-        __instance.physGrabPointPullerPosition=state;
+        __instance.physGrabPointPullerPosition=aim;
     }
 
     [HarmonyFinalizer]
