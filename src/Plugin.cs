@@ -227,7 +227,7 @@ public sealed class Plugin : BaseUnityPlugin {
 				dodgeEnergyBars[charge].SetActive(charge < dodgeEnergy.Remaining);
 			}
 			if (ammoNumber) {
-				// The maximum of 8 is fixed here and matches the eight round bars built below.
+				// The maximum is the ammo capacity, which matches the round bars built below.
 				SetHudProperty(ammoNumber, "text", ammo.Remaining + " / " + AmmoRules.Capacity);
 			}
 		} catch (Exception ex) {
